@@ -528,9 +528,10 @@ namespace BelviRex.Build.Tasks
 		void CleanUpTemporaryInputFilesIfNecessary()
 		{
 			// Only these two modes replace Recipe with a generated temporary file; in Recipe mode
-			// the file belongs to the caller and is left in place.
-			if (m_InputMode == CsUnitTaskInputMode.Assemblies ||
-				m_InputMode == CsUnitTaskInputMode.Assembly)
+			// the file belongs to the caller and is left in place.  Recipe is still empty when the
+			// program could not be found, which happens before the temporary recipe is written.
+			if ((m_InputMode == CsUnitTaskInputMode.Assemblies ||
+				m_InputMode == CsUnitTaskInputMode.Assembly) && Recipe != String.Empty)
 			{
 				File.Delete(Recipe);
 			}
@@ -570,6 +571,7 @@ namespace BelviRex.Build.Tasks
 		/// </summary>
 		void WriteFooterInformationToLog()
 		{
+			Log(Level.Info, "{0} Test Result: {1}", LogPrefix, m_TestFailure ? "Failed" : "Passed");
 		}
 		/// <summary>
 		/// Executes the task in NAnt.  This is the main portion of the Task, aggregating
