@@ -63,7 +63,7 @@ namespace CsUnitExample
 		/// </summary>
 		static PropertyInfo Property<T>(string name, Func<T, string> nameOf) where T : Attribute
 		{
-			PropertyInfo property = typeof(CsUnitTask).GetProperties().FirstOrDefault(p => p.GetCustomAttribute<T>() != null && nameOf(p.GetCustomAttribute<T>()) == name);
+			PropertyInfo property = typeof(CsUnitTask).GetProperties().FirstOrDefault(p => p.GetCustomAttributes<T>().Any(attribute => nameOf(attribute) == name));
 			if (property == null)
 			{
 				throw new BuildException(String.Format("<csunit> has no '{0}'.", name));
