@@ -90,9 +90,9 @@ namespace BelviRex.Build.Tasks
 		{
 			if (Assembly != String.Empty)
 			{
-				// A relative path is checked against the process's current directory, while the
-				// recipe later resolves it against the project base directory; the two can differ.
-				bool exists = File.Exists(Assembly);
+				// A relative path is checked against the project base directory, as the recipe
+				// later resolves it.
+				bool exists = File.Exists(ResolveToFullyQualifiedPath(Assembly));
 				if (exists == false)
 				{
 					throw new FileNotFoundException("The assembly specified on the assembly attribute does not exist.", Assembly);
@@ -136,7 +136,7 @@ namespace BelviRex.Build.Tasks
 		{
 			if (Recipe != String.Empty)
 			{
-				bool exists = File.Exists(Recipe);
+				bool exists = File.Exists(ResolveToFullyQualifiedPath(Recipe));
 				if (exists == false)
 				{
 					throw new FileNotFoundException("The recipe specified on the recipe attribute does not exist.", Recipe);
@@ -368,7 +368,7 @@ namespace BelviRex.Build.Tasks
 		void RunCsUnitCommandLineUtility()
 		{
 			string args = GenerateCommandLineArguments();
-			Process process = new Process();
+			using Process process = new Process();
 			process.StartInfo.FileName = Program;
 			process.StartInfo.Arguments = args;
 			// No exit code is checked; success is judged only from the results XML loaded
@@ -516,7 +516,7 @@ namespace BelviRex.Build.Tasks
 			results.XmlResolver = null;
 			// Throws if the runner did not write valid XML, for example if it crashed; the finally
 			// block still deletes the temporary files.
-			results.Load(Output);
+			results.Load(ResolveToFullyQualifiedPath(Output));
 
 			WriteTaskSummaryOutputToLog(results);
 			WriteAssemblySummariesOutputToLog(results);

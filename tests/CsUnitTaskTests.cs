@@ -69,7 +69,8 @@ namespace BelviRex.Build.Tasks.Tests
 		public void AssemblyAttributeRunsTheSampleAndDeletesTemporaryFiles()
 		{
 			CsUnitTask task = NewTask();
-			task.Assembly = PassingSample;
+			// Relative to the base directory, not to the working directory.
+			task.Assembly = Path.GetRelativePath(Root, PassingSample);
 			string log = Run(task, out Exception thrown);
 
 			Assert.Null(thrown);
@@ -104,7 +105,8 @@ namespace BelviRex.Build.Tasks.Tests
 			string recipe = Path.GetTempFileName();
 			File.WriteAllText(recipe, String.Format("<Recipe><Assembly Path=\"{0}\"/></Recipe>", PassingSample));
 			CsUnitTask task = NewTask();
-			task.Recipe = recipe;
+			task.Project.BaseDirectory = Path.GetDirectoryName(recipe);
+			task.Recipe = Path.GetFileName(recipe);
 			string log = Run(task, out Exception thrown);
 
 			Assert.Null(thrown);
@@ -118,8 +120,9 @@ namespace BelviRex.Build.Tasks.Tests
 		{
 			string output = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
 			CsUnitTask task = NewTask();
+			task.Project.BaseDirectory = Path.GetTempPath();
 			task.Assembly = PassingSample;
-			task.Output = output;
+			task.Output = Path.GetFileName(output);
 			Run(task, out Exception thrown);
 
 			Assert.Null(thrown);
