@@ -203,8 +203,7 @@ namespace BelviRex.Build.Tasks
 				//  NOTE: Apparently the XML load method on an XmlDocument can support long filenames,
 				//   which we can leverage to our benefit, by circumventing the 8.3 filename
 				//   on the Windows file-system.
-				string output = Path.GetTempFileName();
-				Output = output;
+				Output = Path.GetTempFileName();
 			}
 		}
 		/// <summary>
@@ -235,8 +234,7 @@ namespace BelviRex.Build.Tasks
 		{
 			if (Program == String.Empty)
 			{
-				string determinedProgram = DetermineProgramToUse();
-				Program = determinedProgram;
+				Program = DetermineProgramToUse();
 			}
 		}
 		/// <summary>
